@@ -16,7 +16,7 @@ namespace FileAccessTester.Tests
         // Generous, as the machines are shared and the program pauses 3 s before testing.
         private static readonly TimeSpan tsWait = TimeSpan.FromSeconds(90);
 
-        public readonly string strFolder;
+        private readonly string strFolder;
         private readonly StringBuilder strOutput = new StringBuilder();
         private Process prMono;
 

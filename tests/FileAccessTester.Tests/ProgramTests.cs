@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -126,7 +125,8 @@ namespace FileAccessTester.Tests
             using (var run = new ProgramRun())
             {
                 run.Start("[Settings]\r\nLogFile=\r\n[Files]\r\nFile1=a.txt\r\n");
-                run.WaitFor(() => run.ReadOrEmpty("error.txt").Length > 0);
+                // error.txt is written before "Press any key to exit", after which the run ends.
+                Assert.True(run.WaitForExit(), "The program did not end by itself");
 
                 // The message of this runtime for the empty path, which the program hits too.
                 var strMessage = Assert.Throws<ArgumentException>(() => new FileInfo("")).Message;
