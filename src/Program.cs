@@ -46,21 +46,24 @@ namespace FileAccessTester
                 int nInterval = 2;
                 var strInterval = new StringBuilder(100);
                 GetPrivateProfileString("Settings", "Interval", "2", strInterval, 100, fiSettings.FullName);
-                // When the text does not parse, TryParse writes 0 into the out variable rather
-                // than leaving the preset value.
-                Int32.TryParse(strInterval.ToString(), out nInterval);
+                // When the text does not parse, TryParse writes 0 into the out variable, so the
+                // preset value is set again; a timeout of 0 would fail every check at once.
+                if (!Int32.TryParse(strInterval.ToString(), out nInterval))
+                    nInterval = 2;
                 ConsoleOut("Interval:  " + nInterval.ToString() + " seconds", false);
 
                 int nTimeout = 60;
                 var strTimeOut = new StringBuilder(100);
                 GetPrivateProfileString("Settings", "TimeOut", "60", strTimeOut, 100, fiSettings.FullName);
-                Int32.TryParse(strTimeOut.ToString(), out nTimeout);
+                if (!Int32.TryParse(strTimeOut.ToString(), out nTimeout))
+                    nTimeout = 60;
                 ConsoleOut("TimeOut:   " + nTimeout.ToString() + " seconds", false);
 
                 int nTimeLimit = 1;
                 var strTimeLimit = new StringBuilder(100);
                 GetPrivateProfileString("Settings", "TimeLimit", "1", strTimeLimit, 100, fiSettings.FullName);
-                Int32.TryParse(strTimeLimit.ToString(), out nTimeLimit);
+                if (!Int32.TryParse(strTimeLimit.ToString(), out nTimeLimit))
+                    nTimeLimit = 1;
                 ConsoleOut("TimeLimit: " + nTimeLimit.ToString() + " seconds", false);
 
                 LogMessage(null, "======================================");
