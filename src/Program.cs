@@ -441,6 +441,10 @@ namespace FileAccessTester
                 // on the worker thread would otherwise end the process rather than reach the
                 // caller.
                 result.Exception = ex;
+                // An abort deferred while the open blocked arrives after the caller looked for
+                // the stream, so the worker closes what it published itself.
+                if (result.FileStream != null)
+                    result.FileStream.Close();
             }
         }
 
@@ -504,6 +508,8 @@ namespace FileAccessTester
             catch (Exception ex)
             {
                 result.Exception = ex;
+                if (result.FileStream != null)
+                    result.FileStream.Close();
             }
         }
 
